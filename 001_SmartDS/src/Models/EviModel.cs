@@ -1,0 +1,68 @@
+using System;
+
+namespace SmartDS.Models
+{
+    public class EviModel : SmartDS.ApiModels.EviResult
+    {
+        /// <summary>
+        /// Maps the evidence type to its display name; any type not listed gives an empty string,
+        /// not null.
+        /// </summary>
+        public string EviTypeChinese
+        {
+            get
+            {
+                string sEviType = string.Empty;
+                switch (Type)
+                {
+                    case ApiModels.EviType.物损:
+                        sEviType = "定损单";//定损单
+                        break;
+                    case ApiModels.EviType.查勘:
+                        sEviType = "查勘单";//查勘单
+                        break;
+                    case ApiModels.EviType.责任:
+                        sEviType = "责任协议书";//责任协议书
+                        break;
+                    case ApiModels.EviType.授权:
+                        sEviType = "转账授权";//转账授权
+                        break;
+                    case ApiModels.EviType.资料:
+                        sEviType = "补充资料单";//补充资料单
+                        break;
+                }
+
+                return sEviType;
+            }
+        }
+
+        public string ReportTimeHumanizer
+        {
+            get
+            {
+                // UpdatedOn is converted to the device's local zone before formatting, so the list
+                // shows local time in minutes.
+                var dt = this.UpdatedOn;
+                dt = dt.ToLocalTime();
+                return dt.ToString("yyyy-MM-dd HH:mm");
+            }
+        }
+
+        public string CanDownloadTip
+        {
+            get
+            {
+                // An empty or whitespace AttachmentPath means the document is still being
+                // generated.
+                if (string.IsNullOrWhiteSpace(this.AttachmentPath))
+                {
+                    return "单据正在生成中，暂不可下载";
+                }
+                else
+                {
+                    return "点击在浏览器中查看";
+                }
+            }
+        }
+    }
+}
