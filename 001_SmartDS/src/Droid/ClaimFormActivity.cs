@@ -6,7 +6,6 @@ using Android.OS;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using SmartDS.API_V2;
 using System;
 using System.IO;
 using System.Linq;
@@ -112,9 +111,7 @@ namespace SmartDS.Droid
                     // The file is named "zds-" plus the attachment's file name in the public
                     // Pictures directory.
                     var pic = new Java.IO.File(Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryPictures), "zds-" + System.IO.Path.GetFileName(attachmentPath));
-                    // OpenOrCreate does not truncate, so a shorter image leaves old trailing bytes
-                    // in an existing file.
-                    var fs1 = new FileStream(pic.Path, FileMode.OpenOrCreate, FileAccess.Write);
+                    var fs1 = new FileStream(pic.Path, FileMode.Create, FileAccess.Write);
                     await fs1.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
                     fs1.Flush();
                     fs1.Close();

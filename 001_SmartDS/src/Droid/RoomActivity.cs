@@ -185,7 +185,7 @@ namespace SmartDS.Droid
             }).Wait();
             // 创建实时连接，并创建连接时接收不同类型消息后进行处理的事件
             this.connection = new HubConnectionBuilder()
-            .WithUrl($"https://app.example/RemoteFunctionHub?InspectorId={Settings.Current.InspectorId}", op => {
+            .WithUrl($"{RestAPI.ApiUrl}/RemoteFunctionHub?InspectorId={Settings.Current.InspectorId}", op => {
                 // The stored token is sliced from index 7, so it is expected to carry a
                 // seven-character prefix before the raw token. A shorter string throws here, when
                 // the connection asks for the token.
