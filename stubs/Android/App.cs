@@ -97,7 +97,9 @@ namespace Android.Content
         public Java.IO.File GetExternalFilesDir(string type) => new Java.IO.File(Device.Dir($"storage/emulated/0/Android/data/{PackageName}/files/{type}"));
         public Java.Lang.Object GetSystemService(string name) =>
             name == LocationService ? new LocationManager() : name == MediaProjectionService ? new MediaProjectionManager() : null;
-        public void StartActivity(Intent intent) => Device.Post(() => Device.Launch(intent));
+        internal readonly int Generation = Device.Generation;
+        internal bool Dead => this is Android.App.Activity && Generation != Device.Generation;
+        public void StartActivity(Intent intent) { if (!Dead) Device.Post(() => Device.Launch(intent)); }
         public void SendBroadcast(Intent intent) => Device.Broadcast(intent);
         public Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter)
         {
@@ -258,6 +260,7 @@ namespace Android.App
 
         public void RunOnUiThread(Action action)
         {
+            if (Dead) return;
             if (Device.OnUiThread) action(); else Device.Post(action);
         }
     }
@@ -404,10 +407,11 @@ namespace Android.Widget
     public class Toast : Java.Lang.Object
     {
         readonly string text;
-        Toast(string text) { this.text = text; }
-        public static Toast MakeText(Context context, string text, Android.App.ToastLength duration) => new Toast(text);
+        readonly Context context;
+        Toast(Context context, string text) { this.context = context; this.text = text; }
+        public static Toast MakeText(Context context, string text, Android.App.ToastLength duration) => new Toast(context, text);
         public void SetGravity(GravityFlags gravity, int x, int y) { }
-        public void Show() => Device.Print("toast: " + text);
+        public void Show() { if (!context.Dead) Device.Print("toast: " + text); }
         public void Cancel() { }
     }
 }

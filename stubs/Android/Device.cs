@@ -137,10 +137,13 @@ namespace Android
         public static readonly List<Dialog> Dialogs = new List<Dialog>();
         internal static readonly List<(BroadcastReceiver Receiver, IntentFilter Filter)> Receivers = new List<(BroadcastReceiver, IntentFilter)>();
         public static Activity Top => Stack.LastOrDefault();
+        /// <summary>Counts app processes: a reset kills the running one, and what its threads still do is dropped.</summary>
+        internal static int Generation;
 
         /// <summary>Clears the running app and puts the device state back to its defaults (storage is kept).</summary>
         public static void Reset(string root)
         {
+            Generation++;
             Send(() =>
             {
                 foreach (var a in Stack.ToArray()) FinishNow(a);
