@@ -42,6 +42,7 @@ namespace SmartDS.Server
         public bool AcceptAppInfo = true;
         public readonly Dictionary<string, (string Subject, bool Staff, DateTime Expiry)> Tokens = new();
         public readonly List<string> Queue = new();
+        public readonly List<string> Online = new();
         public readonly Dictionary<string, string> Inspectors = new();
         public readonly List<Sent> Messages = new();
         public readonly List<(string CaseId, JsonElement Cmd)> Uploads = new();
@@ -89,6 +90,13 @@ namespace SmartDS.Server
             if (state.Check(Token()) is not { } who) { Context.Abort(); return; }
             Context.Items["user"] = who.Subject;
             await Groups.AddToGroupAsync(Context.ConnectionId, who.Subject);
+            lock (state) state.Online.Add(who.Subject);
+        }
+
+        public override Task OnDisconnectedAsync(Exception exception)
+        {
+            lock (state) state.Online.Remove((string)Context.Items["user"]);
+            return Task.CompletedTask;
         }
 
         /// <summary>Records the message for that user and forwards it to that user's connections.</summary>
@@ -210,6 +218,7 @@ namespace SmartDS.Server
                     return Results.Json(new
                     {
                         Inspector = state.Inspectors.GetValueOrDefault(caseId),
+                        Online = state.Online.Contains(caseId),
                         Messages = state.Messages.Where(m => m.From == caseId).ToList(),
                         Uploads = state.Uploads.Where(u => u.CaseId == caseId).Select(u => u.Cmd).ToList(),
                         AppInfos = state.AppInfos.Where(a => a.CaseId == caseId).Select(a => a.Info).ToList(),
