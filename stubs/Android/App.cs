@@ -22,7 +22,7 @@ using Android.Media.Projection;
 using Android.OS;
 using Android.Views;
 
-namespace Java.Lang { public class Object { public void Dispose() { } } }
+namespace Java.Lang { public class Object { } }
 namespace Java.Interop
 {
     [AttributeUsage(AttributeTargets.Method)]

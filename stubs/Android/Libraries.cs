@@ -90,7 +90,7 @@ namespace DT.Xamarin.Agora
         }
 
         public int LeaveChannel() { Say("left channel"); return 0; }
-        public new void Dispose() { lock (Engines) Engines.Remove(this); Say("engine destroyed"); }
+        public void Dispose() { lock (Engines) Engines.Remove(this); Say("engine destroyed"); }
         public int MuteLocalVideoStream(bool muted) { Say("local video muted " + muted); return 0; }
         public int MuteLocalAudioStream(bool muted) { Say("local audio muted " + muted); return 0; }
         public int SwitchCamera() { backCamera = !backCamera; torch = false; Say("camera " + (backCamera ? "back" : "front")); return 0; }

@@ -13,14 +13,14 @@ namespace SmartDS.Tests
         const string Case = "C1001";
 
         /// <summary>Logs in and enters the call; returns once the app is checked in and connected to the hub.</summary>
-        static Run Call(Run run = null)
+        static Run Call(Run run = null, bool connects = true)
         {
             if (run == null) { run = new Run(); run.LogIn(); }
             run.Screen(s => s.Contains("rows=") || s.Contains("#image_nodata\n"));
             run.Do("tap btnGoRoom");
             run.Expect("activity: RoomActivity");
             var until = DateTime.Now.AddSeconds(15);
-            while (!run.SeatLog(Case).GetProperty("online").GetBoolean() && DateTime.Now < until) Thread.Sleep(50);
+            while (connects && !run.SeatLog(Case).GetProperty("online").GetBoolean() && DateTime.Now < until) Thread.Sleep(50);
             return run;
         }
 
@@ -120,11 +120,11 @@ namespace SmartDS.Tests
             using var run = new Run();
             run.LogIn();
             run.Do("set permission android.permission.RECORD_AUDIO off");
-            Call(run);
+            Call(run, false);
             run.Expect("toast: 应用没有获取到必须的权限,无法连接视频,请在设置中允许.");
             run.Expect("activity: CustomerActivity");
             run.Do("set permission all on", "set network none");
-            Call(run);
+            Call(run, false);
             run.Expect("toast: 没有可用的网络连接.");
             run.Expect("activity: CustomerActivity");
             run.Do("set network internet");
