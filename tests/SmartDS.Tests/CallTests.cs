@@ -19,8 +19,7 @@ namespace SmartDS.Tests
             run.Screen(s => s.Contains("rows=") || s.Contains("#image_nodata\n"));
             run.Do("tap btnGoRoom");
             run.Expect("activity: RoomActivity");
-            var until = DateTime.Now.AddSeconds(15);
-            while (connects && !run.SeatLog(Case).GetProperty("online").GetBoolean() && DateTime.Now < until) Thread.Sleep(50);
+            if (connects) run.Until(() => run.SeatLog(Case).GetProperty("online").GetBoolean(), "the hub connection");
             return run;
         }
 
@@ -33,22 +32,17 @@ namespace SmartDS.Tests
             return run;
         }
 
-        static JsonElement Sent(Run run, string method, int ms = 10000)
+        static JsonElement Sent(Run run, string method)
         {
-            var until = DateTime.Now.AddMilliseconds(ms);
-            while (true)
-            {
-                var found = run.SeatLog(Case).GetProperty("messages").EnumerateArray().Where(m => m.GetProperty("method").GetString() == method).ToList();
-                if (found.Count > 0) return found.Last();
-                if (DateTime.Now > until) throw new Xunit.Sdk.XunitException($"the seat never got {method}:\n{run.Log}");
-                Thread.Sleep(100);
-            }
+            JsonElement found = default;
+            run.Until(() => (found = run.SeatLog(Case).GetProperty("messages").EnumerateArray()
+                .LastOrDefault(m => m.GetProperty("method").GetString() == method)).ValueKind != JsonValueKind.Undefined, "the seat getting " + method, 10000);
+            return found;
         }
 
         static JsonElement Upload(Run run, int count)
         {
-            var until = DateTime.Now.AddSeconds(15);
-            while (run.SeatLog(Case).GetProperty("uploads").GetArrayLength() < count && DateTime.Now < until) Thread.Sleep(100);
+            run.Until(() => run.SeatLog(Case).GetProperty("uploads").GetArrayLength() >= count, "upload " + count);
             return run.SeatLog(Case).GetProperty("uploads")[count - 1];
         }
 
@@ -228,8 +222,7 @@ namespace SmartDS.Tests
             Thread.Sleep(500);
             Assert.Equal(0, run.SeatLog(Case).GetProperty("appInfos").GetArrayLength());
             run.State.AcceptAppInfo = true;
-            var until = DateTime.Now.AddSeconds(10);
-            while (run.SeatLog(Case).GetProperty("appInfos").GetArrayLength() == 0 && DateTime.Now < until) Thread.Sleep(200);
+            run.Until(() => run.SeatLog(Case).GetProperty("appInfos").GetArrayLength() > 0, "an app-info record", 10000);
             var info = run.SeatLog(Case).GetProperty("appInfos")[0].GetProperty("detailInfo");
             Assert.Equal("SetInspectorId", info.GetProperty("operation").GetString());
             Assert.True(info.GetProperty("delay").GetInt32() >= 1);

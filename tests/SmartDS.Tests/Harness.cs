@@ -82,6 +82,17 @@ namespace SmartDS.Tests
             }
         }
 
+        /// <summary>Waits until the condition holds.</summary>
+        public void Until(Func<bool> condition, string what, int ms = 15000)
+        {
+            var end = DateTime.Now.AddMilliseconds(ms);
+            while (!condition())
+            {
+                if (DateTime.Now > end) throw new Xunit.Sdk.XunitException($"{what} never happened; the phone printed:\n{Log}");
+                Thread.Sleep(100);
+            }
+        }
+
         /// <summary>What `screen` shows, once it satisfies the condition.</summary>
         public string Screen(Func<string, bool> until = null, int ms = 15000)
         {
