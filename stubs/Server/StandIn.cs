@@ -163,7 +163,7 @@ namespace SmartDS.Server
                 return await next(context);
             });
             static (string Subject, bool Staff) Who(HttpContext http) => ((string, bool))http.Items["who"];
-            api.MapGet("/api/users/current", (HttpContext http) => Who(http).Staff ? Results.Ok(new { StaffId = Who(http).Subject }) : Results.Forbid());
+            api.MapGet("/api/users/current", (HttpContext http) => Who(http).Staff ? Results.Ok(new { StaffId = Who(http).Subject }) : Results.StatusCode(403));
             api.MapGet("/api/regions", () => state.Seed.Regions);
             api.MapGet("/api/case/{prefix}/{suffix}", (string prefix, string suffix) =>
                 cases.Where(c => c.CaseCode.StartsWith(prefix) && c.CaseCode.EndsWith(suffix)).Select(Item));
