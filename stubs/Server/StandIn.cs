@@ -79,15 +79,10 @@ namespace SmartDS.Server
         readonly State state;
         public RemoteFunctionHub(State state) { this.state = state; }
 
-        string Token()
-        {
-            var request = Context.GetHttpContext().Request;
-            return request.Query["access_token"].FirstOrDefault() ?? request.Headers.Authorization.ToString().Split(' ').Last();
-        }
-
         public override async Task OnConnectedAsync()
         {
-            if (state.Check(Token()) is not { } who) { Context.Abort(); return; }
+            var request = Context.GetHttpContext().Request;
+            if (state.Check(request.Query["access_token"].FirstOrDefault() ?? StandIn.Bearer(request)) is not { } who) { Context.Abort(); return; }
             Context.Items["user"] = who.Subject;
             await Groups.AddToGroupAsync(Context.ConnectionId, who.Subject);
             lock (state) state.Online.Add(who.Subject);
@@ -132,10 +127,11 @@ namespace SmartDS.Server
 
         static IResult Refuse(string message) => Results.Json(new { message }, statusCode: 400);
 
-        static (string Subject, bool Staff)? Caller(HttpContext http, State state) =>
-            state.Check(http.Request.Headers.Authorization.ToString() is var h && h.StartsWith("Bearer ") ? h[7..] : null);
+        /// <summary>The token of the request's Bearer header, null without one.</summary>
+        internal static string Bearer(HttpRequest request) =>
+            request.Headers.Authorization.ToString() is var h && h.StartsWith("Bearer ") ? h[7..] : null;
 
-        static object Login(State state, CaseSeed c) => new { Token = state.Issue(c.CaseId, false), ExpiresIn = state.TokenSeconds };
+        static object Login(State state, string subject, bool staff) => new { Token = state.Issue(subject, staff), ExpiresIn = state.TokenSeconds };
 
         static object Item(CaseSeed c) => new { c.CaseCode, c.RegistNo, c.CarNumber };
 
@@ -143,13 +139,13 @@ namespace SmartDS.Server
         {
             var cases = state.Seed.Cases;
             app.MapPost("/api/customer-login/phone", (JsonElement body) =>
-                cases.FirstOrDefault(c => c.Phone == body.GetProperty("mobilePhone").GetString()) is { } c ? Results.Ok(Login(state, c)) : Refuse("该手机号码没有待处理的案件"));
+                cases.FirstOrDefault(c => c.Phone == body.GetProperty("mobilePhone").GetString()) is { } c ? Results.Ok(Login(state, c.CaseId, false)) : Refuse("该手机号码没有待处理的案件"));
             app.MapPost("/api/customer-login/registno", (JsonElement body) =>
-                cases.FirstOrDefault(c => c.RegistNo == body.GetProperty("registNo").GetString()) is { } c ? Results.Ok(Login(state, c)) : Refuse("案件号不存在"));
+                cases.FirstOrDefault(c => c.RegistNo == body.GetProperty("registNo").GetString()) is { } c ? Results.Ok(Login(state, c.CaseId, false)) : Refuse("案件号不存在"));
             app.MapPost("/api/login", (JsonElement body, HttpRequest request) =>
                 state.Seed.Staff.FirstOrDefault(s => s.Account == body.GetProperty("account").GetString() && s.Password == body.GetProperty("password").GetString()) is { } s
                     && request.Headers["X-Scene"] == "46"
-                    ? Results.Ok(new { Token = state.Issue(s.StaffId, true), ExpiresIn = state.TokenSeconds })
+                    ? Results.Ok(Login(state, s.StaffId, true))
                     : Refuse("账号或密码错误"));
             app.MapGet("/api/ping", () => new { Time = DateTime.Now });
             app.MapGet("/api/server-info", () => state.Info);
@@ -158,7 +154,7 @@ namespace SmartDS.Server
             // The routes below need a token that has not expired.
             var api = app.MapGroup("").AddEndpointFilter(async (context, next) =>
             {
-                if (Caller(context.HttpContext, state) is not { } who) return Results.Unauthorized();
+                if (state.Check(Bearer(context.HttpContext.Request)) is not { } who) return Results.Unauthorized();
                 context.HttpContext.Items["who"] = who;
                 return await next(context);
             });
