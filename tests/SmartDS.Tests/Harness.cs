@@ -69,17 +69,17 @@ namespace SmartDS.Tests
         /// <summary>Waits until a line after the last one waited for contains the text.</summary>
         public string Expect(string text, int ms = 15000)
         {
-            var until = DateTime.Now.AddMilliseconds(ms);
-            while (true)
+            string found = null;
+            Until(() =>
             {
                 lock (lines)
                 {
                     var i = lines.FindIndex(cursor, l => l.Contains(text));
-                    if (i >= 0) { cursor = i + 1; return lines[i]; }
+                    if (i >= 0) { cursor = i + 1; found = lines[i]; }
                 }
-                if (DateTime.Now > until) throw new Xunit.Sdk.XunitException($"expected \"{text}\"; the phone printed:\n{Log}");
-                Thread.Sleep(50);
-            }
+                return found != null;
+            }, $"\"{text}\"", ms);
+            return found;
         }
 
         /// <summary>Waits until the condition holds.</summary>
@@ -96,18 +96,16 @@ namespace SmartDS.Tests
         /// <summary>What `screen` shows, once it satisfies the condition.</summary>
         public string Screen(Func<string, bool> until = null, int ms = 15000)
         {
-            var end = DateTime.Now.AddMilliseconds(ms);
-            while (true)
+            string shown = null;
+            Until(() =>
             {
                 int from;
                 lock (lines) from = lines.Count;
                 Do("screen");
-                string shown;
                 lock (lines) { shown = string.Join("\n", lines.Skip(from)); cursor = lines.Count; }
-                if (until == null || until(shown)) return shown;
-                if (DateTime.Now > end) throw new Xunit.Sdk.XunitException("the screen never changed as expected:\n" + shown);
-                Thread.Sleep(100);
-            }
+                return until == null || until(shown);
+            }, "the screen changing as expected", ms);
+            return shown;
         }
 
         /// <summary>Logs in from the login screen and waits for the documents.</summary>
