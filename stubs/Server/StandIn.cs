@@ -22,6 +22,7 @@ namespace SmartDS.Server
     public record StaffSeed(string StaffId, string Account, string Password);
     public record Seed(List<CaseSeed> Cases, List<Document> Documents, List<Guidepic> Guidepics, List<Region> Regions, List<StaffSeed> Staff);
     public record Sent(string From, string To, string Method, string Message);
+    public record Grant(string Subject, bool Staff, DateTime Expiry);
 
     public class ServerInfo
     {
@@ -32,7 +33,7 @@ namespace SmartDS.Server
         public int VideoHeight { get; set; }
     }
 
-    /// <summary>Everything the server knows; one lock guards it.</summary>
+    /// <summary>Everything the server knows; one lock guards it. Tokens are kept under DataDir/state (not served), so a restart keeps logins.</summary>
     public class State
     {
         public Seed Seed;
@@ -40,7 +41,7 @@ namespace SmartDS.Server
         public int TokenSeconds;
         public string DataDir;
         public bool AcceptAppInfo = true;
-        public readonly Dictionary<string, (string Subject, bool Staff, DateTime Expiry)> Tokens = new();
+        public Dictionary<string, Grant> Tokens = new();
         public readonly List<string> Queue = new();
         public readonly List<string> Online = new();
         public readonly Dictionary<string, string> Inspectors = new();
@@ -48,10 +49,16 @@ namespace SmartDS.Server
         public readonly List<(string CaseId, JsonElement Cmd)> Uploads = new();
         public readonly List<(string CaseId, JsonElement Info)> AppInfos = new();
 
+        public string TokenFile => Path.Combine(DataDir, "state", "tokens.json");
+
         public string Issue(string subject, bool staff)
         {
             var token = Guid.NewGuid().ToString("N");
-            lock (this) Tokens[token] = (subject, staff, DateTime.UtcNow.AddSeconds(TokenSeconds));
+            lock (this)
+            {
+                Tokens[token] = new Grant(subject, staff, DateTime.UtcNow.AddSeconds(TokenSeconds));
+                File.WriteAllText(TokenFile, JsonSerializer.Serialize(Tokens));
+            }
             return token;
         }
 
@@ -115,7 +122,8 @@ namespace SmartDS.Server
                 DataDir = config["DataDir"] ?? Path.Combine(Path.GetTempPath(), "smartds-server-" + Guid.NewGuid().ToString("N")),
             };
             config.GetSection("ServerInfo").Bind(state.Info);
-            Directory.CreateDirectory(state.DataDir);
+            Directory.CreateDirectory(Path.GetDirectoryName(state.TokenFile));
+            if (File.Exists(state.TokenFile)) state.Tokens = JsonSerializer.Deserialize<Dictionary<string, Grant>>(File.ReadAllText(state.TokenFile));
             builder.Services.AddSingleton(state);
             builder.Services.AddSignalR();
             var app = builder.Build();

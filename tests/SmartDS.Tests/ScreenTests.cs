@@ -12,12 +12,15 @@ namespace SmartDS.Tests
         static string Local(string utc) => DateTime.Parse(utc).ToUniversalTime().ToLocalTime().ToString("yyyy-MM-dd HH:mm");
 
         [Fact]
-        public void Start_goes_to_login_and_a_later_start_reuses_the_saved_token()
+        public void Start_goes_to_login_and_a_later_start_of_app_and_server_reuses_the_saved_token()
         {
             using var run = new Run();
             run.LogIn();
+            run.Server.StopAsync().Wait();
+            run.StartServer();
             run.Restart();
             run.Expect("activity: CustomerActivity");
+            run.Screen(s => s.Contains("rows=5"));
         }
 
         [Fact]
