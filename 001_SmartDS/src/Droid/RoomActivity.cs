@@ -655,11 +655,10 @@ namespace SmartDS.Droid
         {
             if (!Settings.Current.InspectorId.IsNullOrWhiteSpace()) {
                 Task.Run(async () => {
-                    // The agent is told first, through a fire-and-forget call. Disconnect then
-                    // starts a stop of SignalR that runs at the same time as this call, so the
-                    // notice may be lost.
+                    // The agent is told first; Disconnect, which stops SignalR, waits for the notice.
                     await this.connection.InvokeAsync("SendMessageToUserById", Settings.Current.InspectorId, "DisconnectMe", string.Empty);
-                });
+                }).ContinueWith(_ => this.Disconnect(string.Empty, false));
+                return;
             }
             this.Disconnect(string.Empty, false);
         }
@@ -767,7 +766,8 @@ namespace SmartDS.Droid
             if (!Settings.Current.InspectorId.IsNullOrWhiteSpace()) {
                 Task.Run(async () => {
                     await this.connection.InvokeAsync("SendMessageToUserById", Settings.Current.InspectorId, "DisconnectMe", string.Empty);
-                });
+                }).ContinueWith(_ => this.Disconnect(string.Empty, false));
+                return;
             }
             this.Disconnect(string.Empty, false);
         }
