@@ -106,6 +106,10 @@ namespace Android.Content
             lock (Device.Receivers) Device.Receivers.Add((receiver, filter));
             return null;
         }
+        public void UnregisterReceiver(BroadcastReceiver receiver)
+        {
+            lock (Device.Receivers) Device.Receivers.RemoveAll(r => r.Receiver == receiver);
+        }
     }
 
     public class Intent : Java.Lang.Object
@@ -304,6 +308,7 @@ namespace Android.App
     public class DialogFragment : Java.Lang.Object
     {
         public Activity Activity { get; private set; }
+        public bool ShowsDialog { get; set; } = true;
         public virtual void OnCreate(Bundle savedInstanceState) { }
         public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
         public virtual Dialog OnCreateDialog(Bundle savedInstanceState) => null;
@@ -311,7 +316,10 @@ namespace Android.App
         {
             Activity = manager.Activity;
             OnCreate(null);
-            OnCreateDialog(null).Show();
+            var dialog = OnCreateDialog(null);
+            // As Android does: a view from OnCreateView becomes the dialog's content.
+            if (OnCreateView(Activity.LayoutInflater, null, null) is { } view) dialog.View = view;
+            dialog.Show();
         }
     }
 
@@ -456,6 +464,7 @@ namespace Android.Media
     public class ImageReader : Java.Lang.Object
     {
         public static ImageReader NewInstance(int width, int height, Android.Graphics.ImageFormatType format, int maxImages) => new ImageReader();
+        public void Close() { }
     }
 }
 

@@ -95,6 +95,9 @@ namespace SmartDS.Tests
             run.Do("back");
             run.Expect("agora: left channel");
             run.Expect("activity: CustomerActivity");
+            run.Do("set network none");
+            Thread.Sleep(500);
+            Assert.DoesNotContain("网络连接中断", run.Log);
         }
 
         [Theory]
@@ -109,7 +112,7 @@ namespace SmartDS.Tests
         }
 
         [Fact]
-        public void Without_permissions_or_network_the_call_closes_and_a_lost_network_is_told_and_reconnected()
+        public void Without_permissions_or_network_the_call_closes_without_the_file_server_it_goes_on_and_a_lost_network_is_told_and_reconnected()
         {
             using var run = new Run();
             run.LogIn();
@@ -122,11 +125,30 @@ namespace SmartDS.Tests
             run.Expect("toast: 没有可用的网络连接.");
             run.Expect("activity: CustomerActivity");
             run.Do("set network internet");
+            Environment.SetEnvironmentVariable("SMARTDS_FILE_URL", "http://127.0.0.1:1");
             Seated(run);
             run.Do("set network none");
             run.Expect("toast: 网络连接中断!");
             run.Do("set network internet");
             Assert.Equal("C1001", Sent(run, "Reconnect").GetProperty("message").GetString());
+            run.Server.StopAsync().Wait();
+            run.Do("set network none");
+            run.Expect("toast: 网络连接中断!");
+            run.Do("set network internet");
+            run.Expect("toast: 连接服务器异常,请重新尝试连接.");
+            Assert.Contains("activity: RoomActivity", run.Screen());
+        }
+
+        [Fact]
+        public void A_refused_check_in_closes_the_call()
+        {
+            using var run = new Run();
+            run.LogIn();
+            run.Screen(s => s.Contains("rows=5"));
+            run.State.Tokens.Clear();
+            Call(run, false);
+            run.Expect("activity: CustomerActivity");
+            Assert.DoesNotContain("E/AndroidRuntime", run.Log);
         }
 
         [Fact]

@@ -24,12 +24,15 @@ namespace SmartDS.Tests
         }
 
         [Fact]
-        public void Start_goes_to_update_for_a_newer_required_version_or_no_server_and_to_login_once_the_token_expired()
+        public void Start_goes_to_update_for_a_newer_required_version_or_no_server_and_to_login_for_an_older_one_or_once_the_token_expired()
         {
             using (var run = new Run("--ServerInfo:Android2bVer=1.0.8"))
             {
                 run.Boot();
                 run.Expect("activity: UpdateActivity");
+                run.State.Info.Android2bVer = "1";
+                run.Restart();
+                run.Expect("activity: LoginActivity");
                 Environment.SetEnvironmentVariable("SMARTDS_API_URL", "http://127.0.0.1:1");
                 run.Restart();
                 run.Expect("activity: UpdateActivity");
@@ -69,7 +72,7 @@ namespace SmartDS.Tests
         }
 
         [Fact]
-        public void Login_refusals_show_a_toast_and_a_registration_number_logs_in()
+        public void Login_refusals_and_network_failures_show_a_toast_and_a_registration_number_logs_in()
         {
             using var run = new Run();
             run.Boot();
@@ -79,6 +82,11 @@ namespace SmartDS.Tests
             run.Do("type edit_account 13700000000", "tap btnLogin");
             run.Expect("toast: 该手机号码没有待处理的案件");
             Assert.Contains("btnLogin \"登录\"", run.Screen(s => !s.Contains("正在登录")));
+            run.Server.StopAsync().Wait();
+            run.Do("tap btnLogin");
+            run.Expect("toast: 登录遇到错误,请稍后再试");
+            Assert.Contains("btnLogin \"登录\"", run.Screen(s => !s.Contains("正在登录")));
+            run.StartServer();
             run.Do("type edit_account R440100202601", "tap btnLogin");
             run.Expect("activity: CustomerActivity");
         }

@@ -18,24 +18,28 @@ namespace SmartDS.Tests
             Assert.Equal(0, make.ExitCode);
         }
 
-        static Run Newer(string package, string signature)
+        static Run Newer(string package, string signature, string sdk = "28")
         {
             var run = new Run("--ServerInfo:AndroidVer=1.0.8", "--ServerInfo:Android2bVer=1.0.8");
             run.State.Info.AndroidUrl = run.Url + "/zds-1.0.8.apk";
             Apk(run.File("data/app/smartds.droid/base.apk"), "smartds.droid", "1.0.7", "company-key");
             Apk(run.File("server/zds-1.0.8.apk"), package, "1.0.8", signature);
+            run.Do("set sdk " + sdk);
             run.Boot();
             run.Expect("activity: UpdateActivity");
             run.Do("tap btn_update");
             return run;
         }
 
-        [Fact]
-        public void Updating_downloads_the_package_and_hands_it_to_the_installer()
+        /// <summary>From API 24 the installer gets a content URI, below it a file URI.</summary>
+        [Theory]
+        [InlineData("28", "content://smartds.droid.fileprovider/")]
+        [InlineData("23", "file://{root}/")]
+        public void Updating_downloads_the_package_and_hands_it_to_the_installer(string sdk, string uri)
         {
-            using var run = Newer("smartds.droid", "company-key");
+            using var run = Newer("smartds.droid", "company-key", sdk);
             run.Expect("status 8");
-            run.Expect("intent: android.intent.action.VIEW content://smartds.droid.fileprovider/storage/emulated/0/Android/data/smartds.droid/files/zds/zds.apk application/vnd.android.package-archive");
+            run.Expect("intent: android.intent.action.VIEW " + uri.Replace("{root}", run.Root) + "storage/emulated/0/Android/data/smartds.droid/files/zds/zds.apk application/vnd.android.package-archive");
         }
 
         [Theory]
@@ -52,6 +56,7 @@ namespace SmartDS.Tests
         public void Update_stops_when_not_needed_without_an_address_or_permissions_and_on_cancel()
         {
             using var run = new Run("--ServerInfo:Android2bVer=1.0.8");
+            run.State.Info.AndroidVer = "1";
             run.Boot();
             run.Expect("activity: UpdateActivity");
             run.Do("tap btn_update");

@@ -17,13 +17,17 @@ namespace SmartDS.Droid
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
+            // Shown as a dialog, the content is the view OnCreateDialog builds; a view returned
+            // here would replace it.
+            if (ShowsDialog)
+                return base.OnCreateView(inflater, container, savedInstanceState);
             var frag = inflater.Inflate(Resource.Layout.dialog_evi, container);   
             return frag;
         }
 
         /// <summary>
-        /// The dialog is built here from its own inflated view; OnCreateView inflates the layout
-        /// separately.
+        /// The dialog is built here from its own inflated view; OnCreateView adds none while the
+        /// fragment shows as a dialog.
         /// </summary>
         public override Dialog OnCreateDialog(Bundle savedInstanceState)
         {

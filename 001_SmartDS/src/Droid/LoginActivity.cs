@@ -121,12 +121,12 @@ namespace SmartDS.Droid
                 intent.SetFlags(ActivityFlags.ClearTop | ActivityFlags.NewTask);
                 StartActivity(intent);
             }
-            catch (ApiException ex)
+            catch (Exception ex)
             {
 
-                // Only ApiException is caught; other failures escape the task, and the button
-                // label is then not restored.
-                var error = JsonConvert.DeserializeObject<ApiError>(ex.Content);
+                // A refusal's body carries the server's message; a network failure has no body.
+                ApiError error = null;
+                try { error = JsonConvert.DeserializeObject<ApiError>((ex as ApiException)?.Content ?? ""); } catch (JsonException) { }
                 // Falls back to a generic message when the body does not parse or carries no
                 // message.
                 string message = error?.message ?? "登录遇到错误,请稍后再试";

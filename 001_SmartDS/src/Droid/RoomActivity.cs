@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -95,7 +96,7 @@ namespace SmartDS.Droid
         private bool rtcConnected;
         private bool signalRConnected;
         private bool takingPicture;
-        private Queue<AppInfoCmd> infoQueue = new Queue<AppInfoCmd>();
+        private ConcurrentQueue<AppInfoCmd> infoQueue = new ConcurrentQueue<AppInfoCmd>();
         private IEnumerable<GuidepicResult> g_pics;
         private string eviMessage;
         private int screenWidth = 0;
@@ -107,6 +108,7 @@ namespace SmartDS.Droid
         private bool lightOn;
         private int signalQuality;
         private bool checkQueue;
+        private EventHandler<ConnectivityChangedEventArgs> connectivityChanged;
         #endregion
         /// <summary>
         /// 创建服务类，检测网络连接并进行视频连接类初始化
@@ -143,15 +145,19 @@ namespace SmartDS.Droid
                 });
                 return;
             }
-            //网络连接状态发生改变的话的提醒
-            Connectivity.ConnectivityChanged += async (s, e) => {
+            //网络连接状态发生改变的话的提醒，页面销毁时取消
+            Connectivity.ConnectivityChanged += this.connectivityChanged = async (s, e) => {
                 this.access = e.NetworkAccess;
                 if (this.access == NetworkAccess.Internet) {
                     if (!this.signalRConnected) {
                         await this.ConnectSignalR();
                     }
                     if (this.rtcConnected) {
-                        await this.connection.InvokeAsync("SendMessageToUserById", Settings.Current.InspectorId, "Reconnect", Settings.Current.CaseId);
+                        try {
+                            await this.connection.InvokeAsync("SendMessageToUserById", Settings.Current.InspectorId, "Reconnect", Settings.Current.CaseId);
+                        } catch (Exception ex) {
+                            Log.Warn("=======", "发送重连通知时异常:" + ex.Message);
+                        }
                     }
                 } else {
                     this.RunOnUiThread(() => {
@@ -175,14 +181,14 @@ namespace SmartDS.Droid
             this.mWindowHeight = bm.HeightPixels;
             this.mediaProjectionManager = this.GetSystemService(Context.MediaProjectionService) as MediaProjectionManager;
             // The reader is sized to the full window in pixels and holds at most two images at
-            // once; it is created here but never read in this file.
+            // once; it is created here, never read in this file, and closed in OnDestroy.
             this.mImageReader = ImageReader.NewInstance(this.mWindowWidth, this.mWindowHeight, (ImageFormatType)Format.Rgba8888, 2);
 
-            // 开始显示视频内容前，首先从视频服务器中获取提示音音频文件
+            // 开始显示视频内容时，在后台从视频服务器中获取提示音音频文件
             Task.Run(async () => {
                 if (!File.Exists(Path.Combine(this.FilesDir.AbsolutePath, "shutter.mp3")))
                     await RestAPI.GetPhotoMp3(Path.Combine(this.FilesDir.AbsolutePath, "shutter.mp3")).ConfigureAwait(false);
-            }).Wait();
+            });
             // 创建实时连接，并创建连接时接收不同类型消息后进行处理的事件
             this.connection = new HubConnectionBuilder()
             .WithUrl($"{RestAPI.ApiUrl}/RemoteFunctionHub?InspectorId={Settings.Current.InspectorId}", op => {
@@ -284,11 +290,10 @@ namespace SmartDS.Droid
                     // loop starts beside it.
                     while (this.checkQueue) {
                         Log.Info("=====", $"队列长度{this.infoQueue.Count}");
-                        if (this.infoQueue.Count > 0) {
+                        if (this.infoQueue.TryDequeue(out var info)) {
                             // This dequeues only one record per pass, so a backlog of N records
                             // takes at least N × 3 seconds to drain. For example, 10 records take
                             // 30 seconds or more.
-                            var info = this.infoQueue.Dequeue();
                             // SendOn is stamped again on every attempt, so it holds the time of
                             // the latest try, not the time the event happened. CreatedOn keeps the
                             // original time.
@@ -545,6 +550,8 @@ namespace SmartDS.Droid
             Task.Run(async () => {
                 await this.StopSignalR();
             });
+            Connectivity.ConnectivityChanged -= this.connectivityChanged;
+            this.mImageReader?.Close();
             base.OnDestroy();
         }
         /// <summary>
@@ -718,14 +725,13 @@ namespace SmartDS.Droid
                     bm.Compress(Bitmap.CompressFormat.Jpeg, 80, fileStream);
                     fileStream.Flush();
                     fileStream.Close();
-                } catch (Exception) {
-
+                } catch (Exception ex) {
+                    Log.Error("=======", "签名保存失败:" + ex.Message);
+                    return;
                 }
                 var path = string.Empty;
                 try {
-                    // If the save above failed, s_path is empty or points to a missing file, and
-                    // building the upload from it throws. Only ApiException is caught, so other
-                    // exceptions end this task without a trace.
+                    // Only ApiException is caught, so other exceptions end this task without a trace.
                     var response = await RestAPI.UploadPhoto(new FileInfoPart(new FileInfo(s_path), "photo.jpg", "image/jpg"));
                     path = response;
                 } catch (ApiException ae) {
@@ -1011,13 +1017,14 @@ namespace SmartDS.Droid
             try {
                 path = Path.Combine(SD_CARD_TEMP_DIR, fileName);
                 fileStream = new FileStream(path, FileMode.Create);
-                // The image is saved as JPEG at quality 80. If the write fails, it is swallowed,
-                // and the returned path may point to a missing or partial file.
+                // The image is saved as JPEG at quality 80. If the write fails, no path is
+                // returned, so nothing is uploaded.
                 new_bmp.Compress(Bitmap.CompressFormat.Jpeg, 80, fileStream);
                 fileStream.Flush();
                 fileStream.Close();
-            } catch (Exception) {
-
+            } catch (Exception ex) {
+                Log.Error("=======", "照片保存失败:" + ex.Message);
+                return null;
             }
             return path;
         }
@@ -1226,12 +1233,12 @@ namespace SmartDS.Droid
                         })));
                     }
                     catch (ApiException ex) {
-                        // This expects an ApiError JSON body. If the content is not JSON, the
-                        // deserialisation throws inside the catch, and that exception ends the
-                        // task without being observed.
-                        var error = JsonConvert.DeserializeObject<ApiError> (ex.Content);
+                        // The server's message when the body is an ApiError JSON; any other body
+                        // gives an empty message.
+                        ApiError error = null;
+                        try { error = JsonConvert.DeserializeObject<ApiError>(ex.Content ?? ""); } catch (JsonException) { }
                         this.RunOnUiThread(() => {
-                            var toast = Toast.MakeText(this, error.message ?? "", ToastLength.Short);
+                            var toast = Toast.MakeText(this, error?.message ?? "", ToastLength.Short);
                             toast.SetGravity(GravityFlags.Center, 0, 0);//相对于屏幕中间
                             toast.ShowVeryShortly();
                         });

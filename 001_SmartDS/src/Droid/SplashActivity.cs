@@ -82,8 +82,8 @@ namespace SmartDS.Droid
                     return;
                 }
 
-                var verServer = new System.Version(serverInfo.Android2bVer);
-                var verClient = new System.Version(PackageManager.GetPackageInfo(this.PackageName, 0).VersionName);
+                var verServer = serverInfo.Android2bVer.ToVersion();
+                var verClient = PackageManager.GetPackageInfo(this.PackageName, 0).VersionName.ToVersion();
                 if (verClient < verServer)
                 {
                     StartActivity(new Intent(Android.App.Application.Context, typeof(UpdateActivity)));

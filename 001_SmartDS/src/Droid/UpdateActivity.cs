@@ -24,6 +24,7 @@ namespace SmartDS.Droid
         private DownloadManager downloader;
         private ProgressBar bar;
         private string[] REQUEST_PERMISSIONS;
+        private DownloadReceiver reveiver;
 
         /// <summary>
         /// Permissions are only requested here; the result is not awaited, so the update button
@@ -140,9 +141,9 @@ namespace SmartDS.Droid
                 }
 
                 // System.Version compares component by component, so "1.10" is newer than "1.9"; a
-                // non-numeric string throws here.
-                var verServer = new System.Version(serverInfo.AndroidVer);
-                var verClient = new System.Version(PackageManager.GetPackageInfo(this.PackageName, 0).VersionName);
+                // string that starts with no number throws here.
+                var verServer = serverInfo.AndroidVer.ToVersion();
+                var verClient = PackageManager.GetPackageInfo(this.PackageName, 0).VersionName.ToVersion();
                 // Reaching this screen with a current client means no download is needed, so the
                 // user is asked to restart instead.
                 if (verClient >= verServer)
@@ -187,8 +188,8 @@ namespace SmartDS.Droid
                 long downloadId = downloader.Enqueue(request);
                 Settings.Current.DownloadId = downloadId;
 
-                // Polls every 500 ms on the UI thread; 8 is DownloadManager's successful status,
-                // so a failed download keeps this loop running.
+                // Polls every 500 ms on the UI thread until DownloadManager's successful (8) or
+                // failed (16) status.
                 RunOnUiThread(async () =>
                 {
 
@@ -196,7 +197,7 @@ namespace SmartDS.Droid
                     bar.Visibility = ViewStates.Visible;
                     var arr = GetBytesAndStatus(downloadId);
                     // Until the first query returns a row the array holds -1 sizes and status 0.
-                    while (0x00000008 != arr[2])
+                    while (0x00000008 != arr[2] && 0x00000010 != arr[2])
                     {
                         bar.Max = arr[1];
                         bar.Progress = arr[0];
@@ -239,9 +240,15 @@ namespace SmartDS.Droid
         {
             IntentFilter filter = new IntentFilter();
             filter.AddAction("android.intent.action.DOWNLOAD_COMPLETE");
-            var reveiver = new DownloadReceiver(InstallDownload);
+            reveiver = new DownloadReceiver(InstallDownload);
             this.RegisterReceiver(reveiver, filter);
 
+        }
+
+        protected override void OnDestroy()
+        {
+            this.UnregisterReceiver(reveiver);
+            base.OnDestroy();
         }
 
         /// <summary>
@@ -278,6 +285,7 @@ namespace SmartDS.Droid
                         if (!MatchesInstalledPackage(apkPath))
                         {
                             Android.Util.Log.Warn("=====", "安装包签名不一致");
+                            cursor.Close();
                             return;
                         }
                         var intent = new Intent(Intent.ActionView);
@@ -299,7 +307,7 @@ namespace SmartDS.Droid
                         else
                         {
 
-                            var contentUri = Android.Net.Uri.Parse(apkPath);
+                            var contentUri = Android.Net.Uri.FromFile(apkFile);
                             intent.SetDataAndType(contentUri, "application/vnd.android.package-archive");
                             intent.AddFlags(ActivityFlags.NewTask);
                         }
@@ -310,6 +318,7 @@ namespace SmartDS.Droid
 
                 }
             }
+            cursor.Close();
 
         }
 
