@@ -111,10 +111,10 @@ namespace SmartDS.Droid
                     // The file is named "zds-" plus the attachment's file name in the public
                     // Pictures directory.
                     var pic = new Java.IO.File(Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryPictures), "zds-" + System.IO.Path.GetFileName(attachmentPath));
-                    var fs1 = new FileStream(pic.Path, FileMode.Create, FileAccess.Write);
-                    await fs1.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
-                    fs1.Flush();
-                    fs1.Close();
+                    var fileStream = new FileStream(pic.Path, FileMode.Create, FileAccess.Write);
+                    await fileStream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
+                    fileStream.Flush();
+                    fileStream.Close();
 
                     // The media-scan broadcast makes the new file visible in the gallery.
                     var intent = new Intent(Intent.ActionMediaScannerScanFile);

@@ -292,12 +292,12 @@ Manifest.Permission.BatteryStats };
         /// Called from the Agora handler on a non-UI thread; the value is stored first so
         /// OnBtnGoRoomClicked sees it, then the colour is set on the UI thread.
         /// </summary>
-        internal void OnLastmileQuality(int p0)
+        internal void OnLastmileQuality(int quality)
         {
-            signalQuality = p0;
+            signalQuality = quality;
             RunOnUiThread(() =>
             {
-                switch (p0)
+                switch (quality)
                 {
                     case 1:
                         textviewSignal.SetBackgroundColor(Color.Green);
@@ -351,9 +351,9 @@ Manifest.Permission.BatteryStats };
 
             //1.0.7.1
             //得到的版本是这样的格式
-            var severVersion = new Version(result.Android2bVer);
+            var serverVersion = new Version(result.Android2bVer);
             var currentVersion = new Version(PackageManager.GetPackageInfo(PackageName, 0).VersionName);
-            if (currentVersion < severVersion)
+            if (currentVersion < serverVersion)
             {
                 expired = true;
                 return;

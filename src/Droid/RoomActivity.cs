@@ -97,7 +97,7 @@ namespace SmartDS.Droid
         private bool signalRConnected;
         private bool takingPicture;
         private ConcurrentQueue<AppInfoCmd> infoQueue = new ConcurrentQueue<AppInfoCmd>();
-        private IEnumerable<GuidepicResult> g_pics;
+        private IEnumerable<GuidepicResult> guidePics;
         private string eviMessage;
         private int screenWidth = 0;
         private int screenHeight = 0;
@@ -174,11 +174,11 @@ namespace SmartDS.Droid
             this.SetContentView(Resource.Layout.activity_room);
 
 
-            DisplayMetrics bm = new DisplayMetrics();
-            WindowManager.DefaultDisplay.GetMetrics(bm);
-            this.screenDensity = bm.DensityDpi;
-            this.mWindowWidth = bm.WidthPixels;
-            this.mWindowHeight = bm.HeightPixels;
+            DisplayMetrics metrics = new DisplayMetrics();
+            WindowManager.DefaultDisplay.GetMetrics(metrics);
+            this.screenDensity = metrics.DensityDpi;
+            this.mWindowWidth = metrics.WidthPixels;
+            this.mWindowHeight = metrics.HeightPixels;
             this.mediaProjectionManager = this.GetSystemService(Context.MediaProjectionService) as MediaProjectionManager;
             // The reader is sized to the full window in pixels and holds at most two images at
             // once; it is created here, never read in this file, and closed in OnDestroy.
@@ -256,10 +256,10 @@ namespace SmartDS.Droid
             signature.ClearLabelTextSize = 30.0f;
 
             //========== 登记相关操作在此处开始 ==========
-            this.SessoinIn();
+            this.SessionIn();
             Task.Run(async () => {
-                this.g_pics = await RestAPI.Core.GetGuidepics();
-                foreach (var pic in this.g_pics) {
+                this.guidePics = await RestAPI.Core.GetGuidepics();
+                foreach (var pic in this.guidePics) {
                     if (!File.Exists(Path.Combine(this.FilesDir.AbsolutePath, $"{pic.Id}.png"))) {
                         Log.Info("=======", $"图片“{pic.Id}”不存在");
                         await RestAPI.GetGuidepic(Path.Combine(this.FilesDir.AbsolutePath, $"{pic.Id}.png"), pic.PicPath);
@@ -485,7 +485,7 @@ namespace SmartDS.Droid
                     Settings.Current.InspectorId = inspectorId;
                     this.StartPing();
                     if (reconnect) {
-                        // The reconnect notice is sent only when SessoinIn finds this case already
+                        // The reconnect notice is sent only when SessionIn finds this case already
                         // assigned to an agent, which means a negative waiting count.
                         Task.Run(async () => {
                             await this.connection.InvokeAsync("SendMessageToUserById", Settings.Current.InspectorId, "Reconnect", Settings.Current.CaseId);
@@ -528,7 +528,7 @@ namespace SmartDS.Droid
 
 
         //========== RTC AGORA METHODS START HERE ==========
-        public void OnFirstLocalVideoFrame(float height, float width, int p2)
+        public void OnFirstLocalVideoFrame(float width, float height, int elapsed)
         {
         }
 
@@ -1128,12 +1128,12 @@ namespace SmartDS.Droid
 
 
         /// <summary>
-        /// Rotaings the image view.
+        /// Rotates the bitmap.
         /// </summary>
-        /// <returns>The image view.</returns>
+        /// <returns>The rotated bitmap.</returns>
         /// <param name="angle">Angle.</param>
         /// <param name="bitmap">Bitmap.</param>
-        private Bitmap RotaingImageView(int angle, Bitmap bitmap)
+        private Bitmap RotateBitmap(int angle, Bitmap bitmap)
         {
 
             //旋转图片 动作
@@ -1194,12 +1194,12 @@ namespace SmartDS.Droid
         /// <summary>
         /// 向服务器进行登记请求
         /// </summary>
-        private void SessoinIn()
+        private void SessionIn()
         {
             //声明获取排队人数
             Action GetWaittingAction = default;
             //声明和服务器断开连接
-            Action DiconnectedAction = default;
+            Action DisconnectedAction = default;
             //声明发生未知错误
             Action UnknownErrorAction = default;
             //声明接收登记结果SessionInResult类
@@ -1217,7 +1217,7 @@ namespace SmartDS.Droid
                         // stored inspector id is then reused to reconnect without queueing.
                         if (result?.WaitingCount < 0) {
                             if (Settings.Current.CaseId.IsNullOrWhiteSpace() || Settings.Current.InspectorId.IsNullOrWhiteSpace()) {
-                                this.RunOnUiThread(DiconnectedAction ?? (DiconnectedAction = () => {
+                                this.RunOnUiThread(DisconnectedAction ?? (DisconnectedAction = () => {
                                     var toast = Toast.MakeText(this, "连接坐席失败，请稍后重试", ToastLength.Short);
                                     toast.SetGravity(GravityFlags.Center, 0, 0);//相对于屏幕中间
                                     toast.ShowVeryShortly();
@@ -1345,9 +1345,9 @@ namespace SmartDS.Droid
             return true;
         }
 
-        internal void OnLastmileQuality(int p0)
+        internal void OnLastmileQuality(int quality)
         {
-            this.signalQuality = p0;
+            this.signalQuality = quality;
         }
 
         private AppInfoCmd GetAppInfo(string operation)

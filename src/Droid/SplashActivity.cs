@@ -30,10 +30,10 @@ namespace SmartDS.Droid
                 try
                 {
                     Android.Util.Log.Info("=====", string.Format("Ping!at:{0}",DateTime.Now));
-                    var obj = await RestAPI.Core.Ping();
-                    if (obj != null)
+                    var pang = await RestAPI.Core.Ping();
+                    if (pang != null)
                     {
-                        Android.Util.Log.Info("=====", string.Format("Pang!at:{0}",obj.Time));
+                        Android.Util.Log.Info("=====", string.Format("Pang!at:{0}",pang.Time));
                     }
                     else
                     {

@@ -24,7 +24,7 @@ namespace SmartDS.Droid
         private DownloadManager downloader;
         private ProgressBar bar;
         private string[] REQUEST_PERMISSIONS;
-        private DownloadReceiver reveiver;
+        private DownloadReceiver receiver;
 
         /// <summary>
         /// Permissions are only requested here; the result is not awaited, so the update button
@@ -195,14 +195,14 @@ namespace SmartDS.Droid
 
 
                     bar.Visibility = ViewStates.Visible;
-                    var arr = GetBytesAndStatus(downloadId);
+                    var bytesAndStatus = GetBytesAndStatus(downloadId);
                     // Until the first query returns a row the array holds -1 sizes and status 0.
-                    while (0x00000008 != arr[2] && 0x00000010 != arr[2])
+                    while (0x00000008 != bytesAndStatus[2] && 0x00000010 != bytesAndStatus[2])
                     {
-                        bar.Max = arr[1];
-                        bar.Progress = arr[0];
+                        bar.Max = bytesAndStatus[1];
+                        bar.Progress = bytesAndStatus[0];
                         await Task.Delay(500);
-                        arr = GetBytesAndStatus(downloadId);
+                        bytesAndStatus = GetBytesAndStatus(downloadId);
                     }
                     bar.Visibility = ViewStates.Gone;
 
@@ -240,14 +240,14 @@ namespace SmartDS.Droid
         {
             IntentFilter filter = new IntentFilter();
             filter.AddAction("android.intent.action.DOWNLOAD_COMPLETE");
-            reveiver = new DownloadReceiver(InstallDownload);
-            this.RegisterReceiver(reveiver, filter);
+            receiver = new DownloadReceiver(InstallDownload);
+            this.RegisterReceiver(receiver, filter);
 
         }
 
         protected override void OnDestroy()
         {
-            this.UnregisterReceiver(reveiver);
+            this.UnregisterReceiver(receiver);
             base.OnDestroy();
         }
 
