@@ -18,11 +18,6 @@ namespace SmartDS.ApiModels
         Survey = 2,
         Liability = 3,
         Transfer = 4,  //移交
-        Additional = 5,
-        物损 = Determine,
-        查勘 = Survey,
-        责任 = Liability,
-        授权 = Transfer,
-        资料 = Additional
+        Additional = 5
     }
 }

@@ -15,19 +15,19 @@ namespace SmartDS.Models
                 string sEviType = string.Empty;
                 switch (Type)
                 {
-                    case ApiModels.EviType.物损:
+                    case ApiModels.EviType.Determine:
                         sEviType = "定损单";//定损单
                         break;
-                    case ApiModels.EviType.查勘:
+                    case ApiModels.EviType.Survey:
                         sEviType = "查勘单";//查勘单
                         break;
-                    case ApiModels.EviType.责任:
+                    case ApiModels.EviType.Liability:
                         sEviType = "责任协议书";//责任协议书
                         break;
-                    case ApiModels.EviType.授权:
+                    case ApiModels.EviType.Transfer:
                         sEviType = "转账授权";//转账授权
                         break;
-                    case ApiModels.EviType.资料:
+                    case ApiModels.EviType.Additional:
                         sEviType = "补充资料单";//补充资料单
                         break;
                 }
