@@ -25,9 +25,7 @@ namespace SmartDS.Droid
         {
             base.OnCreate(savedInstanceState);
             //从URL取得
-            var uri = Intent.Data;
-
-            SetTempData(uri);
+            SetTempData(Intent.Data);
 
             //启动启动界面
             Intent intent = new Intent(this, typeof(SplashActivity));

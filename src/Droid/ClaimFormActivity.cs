@@ -118,10 +118,8 @@ namespace SmartDS.Droid
 
                     // The media-scan broadcast makes the new file visible in the gallery.
                     var intent = new Intent(Intent.ActionMediaScannerScanFile);
-                    var contentUri = Android.Net.Uri.FromFile(pic);
-                    intent.SetData(contentUri);
-                    var context = Android.App.Application.Context;
-                    context.SendBroadcast(intent);  
+                    intent.SetData(Android.Net.Uri.FromFile(pic));
+                    Android.App.Application.Context.SendBroadcast(intent);
 
                 }
                 catch (Exception ex)

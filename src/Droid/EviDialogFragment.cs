@@ -21,8 +21,7 @@ namespace SmartDS.Droid
             // here would replace it.
             if (ShowsDialog)
                 return base.OnCreateView(inflater, container, savedInstanceState);
-            var frag = inflater.Inflate(Resource.Layout.dialog_evi, container);   
-            return frag;
+            return inflater.Inflate(Resource.Layout.dialog_evi, container);
         }
 
         /// <summary>

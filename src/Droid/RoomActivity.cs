@@ -732,8 +732,7 @@ namespace SmartDS.Droid
                 var path = string.Empty;
                 try {
                     // Only ApiException is caught, so other exceptions end this task without a trace.
-                    var response = await RestAPI.UploadPhoto(new FileInfoPart(new FileInfo(s_path), "photo.jpg", "image/jpg"));
-                    path = response;
+                    path = await RestAPI.UploadPhoto(new FileInfoPart(new FileInfo(s_path), "photo.jpg", "image/jpg"));
                 } catch (ApiException ae) {
                     Log.Error("=======", ae.Message);
                     this.takingPicture = false;
@@ -821,8 +820,7 @@ namespace SmartDS.Droid
 
             var fileName = DateTime.UtcNow.Ticks + ".jpg";
 
-            var store_path = store(bitmap, fileName,!this.AgoraEngine.IsCameraTorchSupported);
-            return store_path;
+            return store(bitmap, fileName, !this.AgoraEngine.IsCameraTorchSupported);
         }
 
         /// <summary>
@@ -883,8 +881,7 @@ namespace SmartDS.Droid
                 Task.Run(async () => {
                     var uploadPath = string.Empty;
                     try {
-                        var response = await RestAPI.UploadPhoto(new FileInfoPart(new FileInfo(jpg_path), "photo.jpg", "image/jpg"));
-                        uploadPath = response;
+                        uploadPath = await RestAPI.UploadPhoto(new FileInfoPart(new FileInfo(jpg_path), "photo.jpg", "image/jpg"));
                     } catch (ApiException ae) {
                         Log.Error("=======", ae.Message);
                         this.takingPicture = false;
@@ -989,22 +986,19 @@ namespace SmartDS.Droid
         /// <param name="fileName">File name.</param>
         public string store(Bitmap bm, string fileName, bool isFront)
         {
-            Bitmap bmp_target =  bm;
             List<string> _textToDraw = new List<string>();
             _textToDraw.Add(Settings.Current.RegistNo);
             // The stamp order is registration number, local time, then latitude and longitude, or
             // "位置未知" when there is no fix.
-            _textToDraw.Add($"{DateTime.Now.ToString()}");
+            _textToDraw.Add(DateTime.Now.ToString());
             this.location = this.LastKnownLocation();
             if (this.location != null) {
-                var lat = this.location.Latitude;
-                var lng = this.location.Longitude;
-                _textToDraw.Add($"纬度:{lat}");
-                _textToDraw.Add($"经度:{lng}");
+                _textToDraw.Add($"纬度:{this.location.Latitude}");
+                _textToDraw.Add($"经度:{this.location.Longitude}");
             } else {
-                _textToDraw.Add($"位置未知");
+                _textToDraw.Add("位置未知");
             }
-            var new_bmp = DrawTextToBitmap(this, bmp_target, _textToDraw);
+            var new_bmp = DrawTextToBitmap(this, bm, _textToDraw);
 
             string SD_CARD_TEMP_DIR = Android.OS.Environment.ExternalStorageDirectory + "/" + "Screenshots";
             Java.IO.File file = new Java.IO.File(SD_CARD_TEMP_DIR);
@@ -1054,7 +1048,7 @@ namespace SmartDS.Droid
         private void SetupLocalVideo()
         {
             // 设置视频容器
-            FrameLayout videoContainer = (FrameLayout)this.FindViewById(Resource.Id.remote_container);
+            FrameLayout videoContainer = this.FindViewById<FrameLayout>(Resource.Id.remote_container);
             // 创建RtcEngine的视频显示控件，为显示本地视频准备View
             this._localVideoView = RtcEngine.CreateRendererView(this.BaseContext);
             this._localVideoView.SetZOrderMediaOverlay(true);
@@ -1196,12 +1190,6 @@ namespace SmartDS.Droid
         /// </summary>
         private void SessionIn()
         {
-            //声明获取排队人数
-            Action GetWaittingAction = default;
-            //声明和服务器断开连接
-            Action DisconnectedAction = default;
-            //声明发生未知错误
-            Action UnknownErrorAction = default;
             //声明接收登记结果SessionInResult类
             SessionInResult result = null;
             //判断权限
@@ -1217,20 +1205,20 @@ namespace SmartDS.Droid
                         // stored inspector id is then reused to reconnect without queueing.
                         if (result?.WaitingCount < 0) {
                             if (Settings.Current.CaseId.IsNullOrWhiteSpace() || Settings.Current.InspectorId.IsNullOrWhiteSpace()) {
-                                this.RunOnUiThread(DisconnectedAction ?? (DisconnectedAction = () => {
+                                this.RunOnUiThread(() => {
                                     var toast = Toast.MakeText(this, "连接坐席失败，请稍后重试", ToastLength.Short);
                                     toast.SetGravity(GravityFlags.Center, 0, 0);//相对于屏幕中间
                                     toast.ShowVeryShortly();
-                                }));
+                                });
                                 return;
                             }
                             this.SetInspectorId(Settings.Current.InspectorId, true);
                             return;
                         }
                         Log.Info("=======", $"在服务端登记等待 CaseId:{result.CaseId}  WaitingCount:{result.WaitingCount}");
-                        this.RunOnUiThread((GetWaittingAction ?? (GetWaittingAction = () => {
+                        this.RunOnUiThread(() => {
                             this.FindViewById<TextView>(Resource.Id.connect_waitting).Text = $"目前有{result?.WaitingCount}个人在等待，请稍候.客服人员会尽快接通你的视频..";
-                        })));
+                        });
                     }
                     catch (ApiException ex) {
                         // The server's message when the body is an ApiError JSON; any other body
@@ -1245,11 +1233,11 @@ namespace SmartDS.Droid
                         this.Disconnect(string.Empty, false);
                     }
                     catch {
-                        this.RunOnUiThread(UnknownErrorAction ?? (UnknownErrorAction = () => {
+                        this.RunOnUiThread(() => {
                             var toast = Toast.MakeText(this, "连接坐席失败", ToastLength.Short);
                             toast.SetGravity(GravityFlags.Center, 0, 0);//相对于屏幕中间
                             toast.ShowVeryShortly();
-                        }));
+                        });
                     }
                 });
             }

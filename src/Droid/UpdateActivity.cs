@@ -66,8 +66,7 @@ namespace SmartDS.Droid
             base.OnResume();
             // Without internet the update options are hidden, leaving only the message to close
             // and retry.
-            var current = Connectivity.NetworkAccess;
-            if (current != NetworkAccess.Internet)
+            if (Connectivity.NetworkAccess != NetworkAccess.Internet)
             {
                 FindViewById<TextView>(Resource.Id.txt_result).Text = "你似乎网络状态不佳，请关闭应用，连接网络后再试。";
                 FindViewById<LinearLayout>(Resource.Id.lly_options).Visibility = ViewStates.Invisible;

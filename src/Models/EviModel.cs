@@ -42,9 +42,7 @@ namespace SmartDS.Models
             {
                 // UpdatedOn is converted to the device's local zone before formatting, so the list
                 // shows local time in minutes.
-                var dt = this.UpdatedOn;
-                dt = dt.ToLocalTime();
-                return dt.ToString("yyyy-MM-dd HH:mm");
+                return this.UpdatedOn.ToLocalTime().ToString("yyyy-MM-dd HH:mm");
             }
         }
 
