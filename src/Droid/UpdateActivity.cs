@@ -187,8 +187,8 @@ namespace SmartDS.Droid
                 long downloadId = downloader.Enqueue(request);
                 Settings.Current.DownloadId = downloadId;
 
-                // Polls every 500 ms on the UI thread until DownloadManager's successful (8) or
-                // failed (16) status.
+                // Polls every 500 ms on the UI thread until the download is successful or has
+                // failed.
                 RunOnUiThread(async () =>
                 {
 
@@ -196,7 +196,7 @@ namespace SmartDS.Droid
                     bar.Visibility = ViewStates.Visible;
                     var bytesAndStatus = GetBytesAndStatus(downloadId);
                     // Until the first query returns a row the array holds -1 sizes and status 0.
-                    while (0x00000008 != bytesAndStatus[2] && 0x00000010 != bytesAndStatus[2])
+                    while ((DownloadStatus)bytesAndStatus[2] != DownloadStatus.Successful && (DownloadStatus)bytesAndStatus[2] != DownloadStatus.Failed)
                     {
                         bar.Max = bytesAndStatus[1];
                         bar.Progress = bytesAndStatus[0];
@@ -251,7 +251,7 @@ namespace SmartDS.Droid
         }
 
         /// <summary>
-        /// Installs only when the saved download reports status 8 and the archive matches this
+        /// Installs only when the saved download is successful and the archive matches this
         /// app's package and signatures.
         /// </summary>
         private void InstallDownload()
@@ -270,7 +270,7 @@ namespace SmartDS.Droid
                 int columnIndex = cursor.GetColumnIndex(DownloadManager.ColumnStatus);
 
                 int status = cursor.GetInt(columnIndex);
-                if (0x00000008 == status)
+                if ((DownloadStatus)status == DownloadStatus.Successful)
                 {
                     //下载完成安装
                     String uriString = cursor.GetString(cursor.GetColumnIndex(DownloadManager.ColumnLocalUri));
@@ -290,7 +290,7 @@ namespace SmartDS.Droid
                         var intent = new Intent(Intent.ActionView);
                         // From API 24 a file URI cannot be shared with the installer, so a
                         // FileProvider content URI with read permission is used.
-                        if ((int)Android.OS.Build.VERSION.SdkInt >= 24)
+                        if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.N)
                         {
 
                             intent.SetFlags(ActivityFlags.GrantReadUriPermission);

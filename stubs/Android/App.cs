@@ -36,7 +36,7 @@ namespace Javax.Net.Ssl { internal class Unused { } }
 namespace Android.OS
 {
     public class Bundle { }
-    public enum BuildVersionCodes { Nougat = 24 }
+    public enum BuildVersionCodes { N = 24 }
     public static class Build
     {
         public static class VERSION { public static BuildVersionCodes SdkInt => (BuildVersionCodes)Device.Sdk; }
@@ -324,6 +324,7 @@ namespace Android.App
     }
 
     public enum DownloadVisibility { VisibleNotifyCompleted = 1 }
+    public enum DownloadStatus { Successful = 8, Failed = 16 }
 
     /// <summary>Downloads the request's URL for real into its destination and broadcasts DOWNLOAD_COMPLETE.</summary>
     public class DownloadManager : Java.Lang.Object
