@@ -224,7 +224,6 @@ namespace SmartDS.Droid
 
 
 
-            //========== Check SignalR connection ==========
             Task.Run(async () => {
                 try {
                     await connection.StartAsync();
@@ -233,7 +232,6 @@ namespace SmartDS.Droid
                     Android.Util.Log.Info("=======", "SignalR连接异常:" + ex.Message);
                 }
             });
-            //========== Check SignalR connection ==========
 
             // 实例化定位服务
             this.locationManager = GetSystemService(Context.LocationService) as LocationManager;
@@ -347,8 +345,6 @@ namespace SmartDS.Droid
             }
             return bestLocation;
         }
-
-        //========== RTC AGORA METHODS START HERE ==========
 
         /// <summary>
         /// 坐席意外断开连接后的处理
@@ -527,7 +523,6 @@ namespace SmartDS.Droid
         });
 
 
-        //========== RTC AGORA METHODS START HERE ==========
         public void OnFirstLocalVideoFrame(float width, float height, int elapsed)
         {
         }
@@ -778,8 +773,6 @@ namespace SmartDS.Droid
         }
 
         #endregion
-
-        //========== RTC AGORA METHODS END HERE ==========
 
         /// <summary>
         /// 截屏
